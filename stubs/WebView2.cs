@@ -170,7 +170,6 @@ namespace Microsoft.Web.WebView2.Core
                 }
                 while (!part.EndOfMessage);
                 JObject message = JObject.Parse(Encoding.UTF8.GetString(text.ToArray()));
-                Console.Error.WriteLine("RECV " + ((string)message["method"] ?? (string)message["id"]));
                 if (message["id"] == null)
                 {
                     view.BeginInvoke((Action)(() => OnEvent((string)message["method"], (JObject)message["params"])));
@@ -284,7 +283,7 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         private Bitmap frame;
 
-        public WebView2() => SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.Selectable, true);
+        public WebView2() => SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.Selectable, true);
 
         public Color DefaultBackgroundColor { get => BackColor; set => BackColor = value; }
         public CoreWebView2 CoreWebView2 { get; private set; }
@@ -301,7 +300,6 @@ namespace Microsoft.Web.WebView2.WinForms
 
         internal void ShowFrame(byte[] image)
         {
-            File.WriteAllBytes("/tmp/frame.jpg", image); Console.Error.WriteLine("FRAME " + image.Length);
             frame?.Dispose();
             frame = new Bitmap(new MemoryStream(image));
             Invalidate();
@@ -311,7 +309,6 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             if (frame != null)
             {
-                Console.Error.WriteLine("PAINT");
                 e.Graphics.DrawImage(frame, 0, 0, frame.Width, frame.Height);
             }
         }
