@@ -240,8 +240,8 @@ internal static class CalculatorApp
         }
         try
         {
-            // Shell execution opens the address in the system's default browser; Mono's fails to
-            // find a handler for an address, so on Unix xdg-open is started directly.
+            // Shell execution opens the address in the system's default browser; Mono's fails on
+            // addresses, so Unix starts xdg-open.
             Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
                 ? new ProcessStartInfo("xdg-open", uri.AbsoluteUri)
                 : new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });

@@ -1,9 +1,7 @@
 /*
- * Stand-in for the WebView2 runtime, which needs Windows and Edge and cannot run here. It holds
- * only the members the program calls and hands the page to Debian's chromium, driven over the
- * DevTools protocol: the control draws chromium's screencast frames and passes on mouse and keys,
- * and requests to a mapped virtual host are answered from its folder. Headless chromium shows no
- * context menu, developer tools or second window, so those settings and popups need nothing more.
+ * Stand-in for the WebView2 runtime, which needs Windows and Edge: the members the program calls,
+ * done by Debian's headless chromium over the DevTools protocol. The control draws its screencast
+ * and passes on mouse and keys; headless chromium has no context menu, developer tools or window.
  */
 using System;
 using System.Collections.Concurrent;
@@ -17,7 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Microsoft.Web.WebView2.Core
@@ -70,10 +67,10 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        // Gives the page chrome.webview.postMessage over a binding that only this closure keeps,
-        // so the sender's address cannot be forged.
-        private const string Bridge = "(function(send){delete window.__webview2Post;window.chrome=window.chrome||{};" +
-            "chrome.webview={postMessage:function(m){send(JSON.stringify([location.href,String(m)]));}};})(window.__webview2Post);";
+        // Gives the page chrome.webview.postMessage over a binding only this closure keeps, so the
+        // sender's address cannot be forged.
+        private const string Bridge = "(function(send){delete window.post;window.chrome=window.chrome||{};" +
+            "chrome.webview={postMessage:function(m){send(JSON.stringify([location.href,String(m)]));}};})(window.post);";
         private readonly ClientWebSocket socket = new ClientWebSocket();
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1);
         private readonly ConcurrentDictionary<int, TaskCompletionSource<JObject>> replies = new ConcurrentDictionary<int, TaskCompletionSource<JObject>>();
@@ -101,10 +98,9 @@ namespace Microsoft.Web.WebView2.Core
                 "--remote-debugging-port=0 --user-data-dir=\"" + environment.Profile + "\"") { UseShellExecute = false, RedirectStandardError = true });
             Browser.ErrorDataReceived += (_, line) =>
             {
-                int at = line.Data?.IndexOf("ws://", StringComparison.Ordinal) ?? -1;
-                if (at >= 0)
+                if (line.Data?.StartsWith("DevTools listening on ") == true)
                 {
-                    address.TrySetResult(line.Data.Substring(at));
+                    address.TrySetResult(line.Data.Substring(22));
                 }
             };
             Browser.BeginErrorReadLine();
@@ -113,14 +109,15 @@ namespace Microsoft.Web.WebView2.Core
             await Send("Target.setDiscoverTargets", new JObject { ["discover"] = true });
             target = (string)(await Send("Target.createTarget", new JObject { ["url"] = "about:blank" }))["targetId"];
             session = (string)(await Send("Target.attachToTarget", new JObject { ["targetId"] = target, ["flatten"] = true }))["sessionId"];
-            await Send("Page.enable", null, true);
-            await Send("Runtime.enable", null, true);
-            await Send("Runtime.addBinding", new JObject { ["name"] = "__webview2Post" }, true);
+            foreach (string method in new[] { "Page.enable", "Runtime.enable" })
+            {
+                await Send(method, null, true);
+            }
+            await Send("Runtime.addBinding", new JObject { ["name"] = "post" }, true);
             await AddScriptToExecuteOnDocumentCreatedAsync(Bridge);
-            await Send("Fetch.enable", new JObject { ["patterns"] = new JArray(new JObject { ["urlPattern"] = "*" }) }, true);
-            await Send("Emulation.setFocusEmulationEnabled", new JObject { ["enabled"] = true }, true);
+            await Send("Fetch.enable", null, true);
             await Resize(size);
-            await Send("Page.startScreencast", new JObject { ["format"] = "jpeg", ["quality"] = 90 }, true);
+            await Send("Page.startScreencast", new JObject { ["format"] = "jpeg" }, true);
         }
 
         internal Task Resize(Size size) => Send("Emulation.setDeviceMetricsOverride", new JObject
@@ -130,29 +127,24 @@ namespace Microsoft.Web.WebView2.Core
 
         internal async Task<JObject> Send(string method, JObject parameters = null, bool onPage = false)
         {
-            var message = new JObject { ["id"] = Interlocked.Increment(ref lastId), ["method"] = method, ["params"] = parameters ?? new JObject() };
+            int id = Interlocked.Increment(ref lastId);
+            var message = new JObject { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new JObject() };
             if (onPage)
             {
                 message["sessionId"] = session;
             }
-            var reply = new TaskCompletionSource<JObject>(TaskCreationOptions.RunContinuationsAsynchronously);
-            replies[(int)message["id"]] = reply;
+            var reply = replies[id] = new TaskCompletionSource<JObject>(TaskCreationOptions.RunContinuationsAsynchronously);
             await sending.WaitAsync();
             try
             {
-                await socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message.ToString(Formatting.None))),
-                    WebSocketMessageType.Text, true, CancellationToken.None);
+                await socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message.ToString())), WebSocketMessageType.Text, true, CancellationToken.None);
             }
             finally
             {
                 sending.Release();
             }
             JObject answer = await reply.Task;
-            if (answer["error"] != null)
-            {
-                throw new InvalidOperationException((string)answer["error"]["message"]);
-            }
-            return (JObject)answer["result"];
+            return answer["error"] == null ? (JObject)answer["result"] : throw new InvalidOperationException((string)answer["error"]["message"]);
         }
 
         // Replies complete their callers; events go to the UI thread, where the handlers run.
@@ -193,10 +185,7 @@ namespace Microsoft.Web.WebView2.Core
                     Serve(value);
                     break;
                 case "Page.windowOpen":
-                    NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs
-                    {
-                        Uri = (string)value["url"], IsUserInitiated = (bool)value["userGesture"]
-                    });
+                    NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = (string)value["url"], IsUserInitiated = (bool)value["userGesture"] });
                     break;
                 case "Target.targetCreated":
                     // The one view shows the one page; a window it opens is closed at once.
@@ -212,11 +201,8 @@ namespace Microsoft.Web.WebView2.Core
                         WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = (string)posted[0], Message = (string)posted[1] });
                     }
                     break;
-                case "Page.loadEventFired":
-                    if (status > 0)
-                    {
-                        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = status < 400 });
-                    }
+                case "Page.loadEventFired" when status > 0:
+                    NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = status < 400 });
                     break;
             }
         }
@@ -225,40 +211,37 @@ namespace Microsoft.Web.WebView2.Core
         // and mapped hosts are answered from their folders.
         private void Serve(JObject paused)
         {
-            JObject request = (JObject)paused["request"];
-            string url = (string)request["url"];
+            string url = (string)paused["request"]["url"];
             var uri = new Uri(url);
-            bool document = (string)paused["resourceType"] == "Document";
-            if (document && (string)paused["frameId"] == target)
+            bool page = (string)paused["resourceType"] == "Document" && (string)paused["frameId"] == target;
+            var id = new JObject { ["requestId"] = paused["requestId"] };
+            if (page)
             {
                 // A navigation counts as the user's when it follows their click or key at once.
                 var starting = new CoreWebView2NavigationStartingEventArgs { Uri = url, IsUserInitiated = DateTime.Now - LastInput < TimeSpan.FromSeconds(1) };
                 NavigationStarting?.Invoke(this, starting);
                 if (starting.Cancel)
                 {
-                    _ = Send("Fetch.failRequest", new JObject { ["requestId"] = paused["requestId"], ["errorReason"] = "Aborted" }, true);
+                    id["errorReason"] = "Aborted";
+                    _ = Send("Fetch.failRequest", id, true);
                     return;
                 }
             }
             if (!hosts.TryGetValue(uri.Host, out var host))
             {
-                _ = Send("Fetch.continueRequest", new JObject { ["requestId"] = paused["requestId"] }, true);
+                _ = Send("Fetch.continueRequest", id, true);
                 return;
             }
+            // With Deny, only documents and requests from pages of the host itself get its files.
             string file = Path.Combine(host.Folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
-            bool allowed = document || host.Access == CoreWebView2HostResourceAccessKind.Allow ||
-                ((string)request["headers"]["Referer"] ?? "").StartsWith(uri.GetLeftPart(UriPartial.Authority) + "/", StringComparison.OrdinalIgnoreCase);
+            bool allowed = page || host.Access == CoreWebView2HostResourceAccessKind.Allow ||
+                ((string)paused["request"]["headers"]["Referer"] ?? "").StartsWith(uri.GetLeftPart(UriPartial.Authority) + "/");
             int code = !allowed ? 403 : File.Exists(file) ? 200 : 404;
-            if (document && (string)paused["frameId"] == target)
-            {
-                status = code;
-            }
-            _ = Send("Fetch.fulfillRequest", new JObject
-            {
-                ["requestId"] = paused["requestId"], ["responseCode"] = code,
-                ["responseHeaders"] = new JArray(new JObject { ["name"] = "Content-Type", ["value"] = System.Web.MimeMapping.GetMimeMapping(file) }),
-                ["body"] = code == 200 ? Convert.ToBase64String(File.ReadAllBytes(file)) : ""
-            }, true);
+            status = page ? code : status;
+            id["responseCode"] = code;
+            id["responseHeaders"] = new JArray(new JObject { ["name"] = "Content-Type", ["value"] = System.Web.MimeMapping.GetMimeMapping(file) });
+            id["body"] = code == 200 ? Convert.ToBase64String(File.ReadAllBytes(file)) : "";
+            _ = Send("Fetch.fulfillRequest", id, true);
         }
 
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) =>
@@ -267,11 +250,8 @@ namespace Microsoft.Web.WebView2.Core
         public async Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) =>
             (string)(await Send("Page.addScriptToEvaluateOnNewDocument", new JObject { ["source"] = javaScript }, true))["identifier"];
 
-        public async Task<string> ExecuteScriptAsync(string javaScript)
-        {
-            JObject result = await Send("Runtime.evaluate", new JObject { ["expression"] = javaScript, ["returnByValue"] = true }, true);
-            return result["result"]["value"]?.ToString(Formatting.None) ?? "null";
-        }
+        public async Task<string> ExecuteScriptAsync(string javaScript) =>
+            (await Send("Runtime.evaluate", new JObject { ["expression"] = javaScript, ["returnByValue"] = true }, true))["result"]["value"]?.ToString(Newtonsoft.Json.Formatting.None) ?? "null";
 
         public void Navigate(string uri) => _ = Send("Page.navigate", new JObject { ["url"] = uri }, true);
     }
@@ -281,7 +261,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private Bitmap frame;
+        private Image frame;
 
         public WebView2() => SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.Selectable, true);
 
@@ -301,7 +281,7 @@ namespace Microsoft.Web.WebView2.WinForms
         internal void ShowFrame(byte[] image)
         {
             frame?.Dispose();
-            frame = new Bitmap(new MemoryStream(image));
+            frame = Image.FromStream(new MemoryStream(image));
             Invalidate();
         }
 
@@ -344,27 +324,23 @@ namespace Microsoft.Web.WebView2.WinForms
         private void Mouse(string type, MouseEventArgs e) => Input("Input.dispatchMouseEvent", type, new JObject
         {
             ["x"] = e.X, ["y"] = e.Y, ["clickCount"] = Math.Max(e.Clicks, 1), ["deltaX"] = 0, ["deltaY"] = -e.Delta,
-            ["button"] = e.Button == MouseButtons.Left ? "left" : e.Button == MouseButtons.Right ? "right" : e.Button == MouseButtons.Middle ? "middle" : "none"
+            ["button"] = e.Button == MouseButtons.Left ? "left" : e.Button == MouseButtons.Right ? "right" : "none"
         });
 
         private void Input(string method, string type, JObject parameters)
         {
-            if (CoreWebView2 == null)
+            if (CoreWebView2 != null)
             {
-                return;
+                CoreWebView2.LastInput = type == "mouseMoved" ? CoreWebView2.LastInput : DateTime.Now;
+                parameters["type"] = type;
+                parameters["modifiers"] = ((ModifierKeys & Keys.Alt) != 0 ? 1 : 0) | ((ModifierKeys & Keys.Control) != 0 ? 2 : 0) | ((ModifierKeys & Keys.Shift) != 0 ? 8 : 0);
+                _ = CoreWebView2.Send(method, parameters, true);
             }
-            if (type != "mouseMoved")
-            {
-                CoreWebView2.LastInput = DateTime.Now;
-            }
-            parameters["type"] = type;
-            parameters["modifiers"] = ((ModifierKeys & Keys.Alt) != 0 ? 1 : 0) | ((ModifierKeys & Keys.Control) != 0 ? 2 : 0) | ((ModifierKeys & Keys.Shift) != 0 ? 8 : 0);
-            _ = CoreWebView2.Send(method, parameters, true);
         }
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing && CoreWebView2 != null && !CoreWebView2.Browser.HasExited)
+            if (disposing && CoreWebView2?.Browser.HasExited == false)
             {
                 CoreWebView2.Browser.Kill();
             }
