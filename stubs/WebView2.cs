@@ -1,11 +1,11 @@
 /*
  * Stand-in for the WebView2 runtime, which needs Windows and Edge: the members the program calls,
  * done by Debian's headless chromium over the DevTools protocol. The control draws its screencast
- * and passes on mouse and keys; headless chromium has no context menu, developer tools or window.
+ * and passes on mouse and keys. Headless chromium shows no context menu, developer tools or
+ * second window.
  */
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -74,10 +74,9 @@ namespace Microsoft.Web.WebView2.Core
         private readonly ClientWebSocket socket = new ClientWebSocket();
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1);
         private readonly ConcurrentDictionary<int, TaskCompletionSource<JObject>> replies = new ConcurrentDictionary<int, TaskCompletionSource<JObject>>();
-        private readonly Dictionary<string, (string Folder, CoreWebView2HostResourceAccessKind Access)> hosts =
-            new Dictionary<string, (string, CoreWebView2HostResourceAccessKind)>(StringComparer.OrdinalIgnoreCase);
+        private CoreWebView2HostResourceAccessKind access;
         private readonly Control view;
-        private string target, session;
+        private string target, session, host, folder;
         private int lastId, status;
         internal Process Browser;
         internal DateTime LastInput;
@@ -106,26 +105,23 @@ namespace Microsoft.Web.WebView2.Core
             Browser.BeginErrorReadLine();
             await socket.ConnectAsync(new Uri(await address.Task), CancellationToken.None);
             _ = Task.Run(Receive);
-            await Send("Target.setDiscoverTargets", new JObject { ["discover"] = true });
-            target = (string)(await Send("Target.createTarget", new JObject { ["url"] = "about:blank" }))["targetId"];
-            session = (string)(await Send("Target.attachToTarget", new JObject { ["targetId"] = target, ["flatten"] = true }))["sessionId"];
-            foreach (string method in new[] { "Page.enable", "Runtime.enable" })
-            {
-                await Send(method, null, true);
-            }
-            await Send("Runtime.addBinding", new JObject { ["name"] = "post" }, true);
+            target = (string)(await Send("Target.createTarget", new JObject { ["url"] = "about:blank" }, false))["targetId"];
+            session = (string)(await Send("Target.attachToTarget", new JObject { ["targetId"] = target, ["flatten"] = true }, false))["sessionId"];
+            await Send("Page.enable");
+            await Send("Runtime.enable");
+            await Send("Runtime.addBinding", new JObject { ["name"] = "post" });
             await AddScriptToExecuteOnDocumentCreatedAsync(Bridge);
-            await Send("Fetch.enable", null, true);
+            await Send("Fetch.enable");
             await Resize(size);
-            await Send("Page.startScreencast", new JObject { ["format"] = "jpeg" }, true);
+            await Send("Page.startScreencast", new JObject { ["format"] = "jpeg" });
         }
 
         internal Task Resize(Size size) => Send("Emulation.setDeviceMetricsOverride", new JObject
         {
             ["width"] = Math.Max(size.Width, 1), ["height"] = Math.Max(size.Height, 1), ["deviceScaleFactor"] = 1, ["mobile"] = false
-        }, true);
+        });
 
-        internal async Task<JObject> Send(string method, JObject parameters = null, bool onPage = false)
+        internal async Task<JObject> Send(string method, JObject parameters = null, bool onPage = true)
         {
             int id = Interlocked.Increment(ref lastId);
             var message = new JObject { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new JObject() };
@@ -178,7 +174,7 @@ namespace Microsoft.Web.WebView2.Core
             switch (method)
             {
                 case "Page.screencastFrame":
-                    _ = Send("Page.screencastFrameAck", new JObject { ["sessionId"] = value["sessionId"] }, true);
+                    _ = Send("Page.screencastFrameAck", new JObject { ["sessionId"] = value["sessionId"] });
                     ((WinForms.WebView2)view).ShowFrame(Convert.FromBase64String((string)value["data"]));
                     break;
                 case "Fetch.requestPaused":
@@ -186,13 +182,6 @@ namespace Microsoft.Web.WebView2.Core
                     break;
                 case "Page.windowOpen":
                     NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = (string)value["url"], IsUserInitiated = (bool)value["userGesture"] });
-                    break;
-                case "Target.targetCreated":
-                    // The one view shows the one page; a window it opens is closed at once.
-                    if (target != null && (string)value["targetInfo"]["openerId"] == target)
-                    {
-                        _ = Send("Target.closeTarget", new JObject { ["targetId"] = value["targetInfo"]["targetId"] });
-                    }
                     break;
                 case "Runtime.bindingCalled":
                     JArray posted = JArray.Parse((string)value["payload"]);
@@ -208,7 +197,7 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         // Every request stops here first: main-frame navigations go through NavigationStarting,
-        // and mapped hosts are answered from their folders.
+        // and the mapped host is answered from its folder.
         private void Serve(JObject paused)
         {
             string url = (string)paused["request"]["url"];
@@ -223,37 +212,37 @@ namespace Microsoft.Web.WebView2.Core
                 if (starting.Cancel)
                 {
                     id["errorReason"] = "Aborted";
-                    _ = Send("Fetch.failRequest", id, true);
+                    _ = Send("Fetch.failRequest", id);
                     return;
                 }
             }
-            if (!hosts.TryGetValue(uri.Host, out var host))
+            if (!uri.Host.Equals(host, StringComparison.OrdinalIgnoreCase))
             {
-                _ = Send("Fetch.continueRequest", id, true);
+                _ = Send("Fetch.continueRequest", id);
                 return;
             }
             // With Deny, only documents and requests from pages of the host itself get its files.
-            string file = Path.Combine(host.Folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
-            bool allowed = page || host.Access == CoreWebView2HostResourceAccessKind.Allow ||
+            string file = Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
+            bool allowed = page || access == CoreWebView2HostResourceAccessKind.Allow ||
                 ((string)paused["request"]["headers"]["Referer"] ?? "").StartsWith(uri.GetLeftPart(UriPartial.Authority) + "/");
             int code = !allowed ? 403 : File.Exists(file) ? 200 : 404;
             status = page ? code : status;
             id["responseCode"] = code;
             id["responseHeaders"] = new JArray(new JObject { ["name"] = "Content-Type", ["value"] = System.Web.MimeMapping.GetMimeMapping(file) });
             id["body"] = code == 200 ? Convert.ToBase64String(File.ReadAllBytes(file)) : "";
-            _ = Send("Fetch.fulfillRequest", id, true);
+            _ = Send("Fetch.fulfillRequest", id);
         }
 
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) =>
-            hosts[hostName] = (folderPath, accessKind);
+            (host, folder, access) = (hostName, folderPath, accessKind);
 
         public async Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) =>
-            (string)(await Send("Page.addScriptToEvaluateOnNewDocument", new JObject { ["source"] = javaScript }, true))["identifier"];
+            (string)(await Send("Page.addScriptToEvaluateOnNewDocument", new JObject { ["source"] = javaScript }))["identifier"];
 
         public async Task<string> ExecuteScriptAsync(string javaScript) =>
-            (await Send("Runtime.evaluate", new JObject { ["expression"] = javaScript, ["returnByValue"] = true }, true))["result"]["value"]?.ToString(Newtonsoft.Json.Formatting.None) ?? "null";
+            (await Send("Runtime.evaluate", new JObject { ["expression"] = javaScript, ["returnByValue"] = true }))["result"]["value"]?.ToString(Newtonsoft.Json.Formatting.None) ?? "null";
 
-        public void Navigate(string uri) => _ = Send("Page.navigate", new JObject { ["url"] = uri }, true);
+        public void Navigate(string uri) => _ = Send("Page.navigate", new JObject { ["url"] = uri });
     }
 }
 
@@ -324,7 +313,7 @@ namespace Microsoft.Web.WebView2.WinForms
         private void Mouse(string type, MouseEventArgs e) => Input("Input.dispatchMouseEvent", type, new JObject
         {
             ["x"] = e.X, ["y"] = e.Y, ["clickCount"] = Math.Max(e.Clicks, 1), ["deltaX"] = 0, ["deltaY"] = -e.Delta,
-            ["button"] = e.Button == MouseButtons.Left ? "left" : e.Button == MouseButtons.Right ? "right" : "none"
+            ["button"] = e.Button.ToString().ToLower()
         });
 
         private void Input(string method, string type, JObject parameters)
@@ -334,7 +323,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 CoreWebView2.LastInput = type == "mouseMoved" ? CoreWebView2.LastInput : DateTime.Now;
                 parameters["type"] = type;
                 parameters["modifiers"] = ((ModifierKeys & Keys.Alt) != 0 ? 1 : 0) | ((ModifierKeys & Keys.Control) != 0 ? 2 : 0) | ((ModifierKeys & Keys.Shift) != 0 ? 8 : 0);
-                _ = CoreWebView2.Send(method, parameters, true);
+                _ = CoreWebView2.Send(method, parameters);
             }
         }
 

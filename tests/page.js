@@ -4,6 +4,7 @@ const { chromium } = require("playwright-core");
   const browser = await chromium.launch({ executablePath: "/usr/bin/chromium" });
   const page = await browser.newPage();
   await page.goto("file://" + process.argv[2] + "/index.html");
+  let low;
   const vi = (kv40, kv100) => page.evaluate(([a, b]) => {
     const form = document.forms[0];
     form.kv40.value = a;
@@ -11,12 +12,11 @@ const { chromium } = require("playwright-core");
     form.requestSubmit();
     return form.querySelector("output").value;
   }, [kv40, kv100]);
-  const low = "The viscosity index is not defined for KV100 below 2 mm²/s.";
   const checks = {
     "procedure A": await vi("73.30", "8.86") === "92",
     "procedure B": await vi("22.83", "5.05") === "156",
     "KV100 above 70": await vi("4000", "80") === "53",
-    "KV100 below 2 refused": await vi("10", "1.9") === low,
+    "KV100 below 2 refused": (low = await vi("10", "1.9")) === "The viscosity index is not defined for KV100 below 2 mm²/s.",
     "empty field not submitted": await vi("", "8") === low,
     "language": await page.selectOption("#language", "de") && await page.textContent("output") === "Für KV100 unter 2 mm²/s ist der Viskositätsindex nicht definiert." &&
       await page.textContent("h1") === "Viskositätsindex (ASTM D2270)"
