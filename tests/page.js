@@ -18,7 +18,7 @@ const { chromium } = require("playwright-core");
     "KV100 above 70": await vi("4000", "80") === "53",
     "KV100 below 2 refused": (low = await vi("10", "1.9")) === "The viscosity index is not defined for KV100 below 2 mm²/s.",
     "empty field not submitted": await vi("", "8") === low,
-    "language": await page.selectOption("#language", "de") && await page.textContent("output") === "Für KV100 unter 2 mm²/s ist der Viskositätsindex nicht definiert." &&
+    "language": !await page.click("#language") && !await page.click("option[value=de]") && await page.textContent("output") === "Für KV100 unter 2 mm²/s ist der Viskositätsindex nicht definiert." &&
       await page.textContent("h1") === "Viskositätsindex (ASTM D2270)"
   };
   for (const name in checks) console.log((checks[name] ? "ok " : "FAILED ") + name);
