@@ -203,7 +203,7 @@ namespace Microsoft.Web.WebView2.Core
             string url = (string)paused["request"]["url"];
             var uri = new Uri(url);
             bool page = (string)paused["resourceType"] == "Document" && (string)paused["frameId"] == target;
-            var id = new JObject { ["requestId"] = paused["requestId"] };
+            var response = new JObject { ["requestId"] = paused["requestId"] };
             if (page)
             {
                 // A navigation counts as the user's when it follows their click or key at once.
@@ -211,14 +211,14 @@ namespace Microsoft.Web.WebView2.Core
                 NavigationStarting?.Invoke(this, starting);
                 if (starting.Cancel)
                 {
-                    id["errorReason"] = "Aborted";
-                    _ = Send("Fetch.failRequest", id);
+                    response["errorReason"] = "Aborted";
+                    _ = Send("Fetch.failRequest", response);
                     return;
                 }
             }
             if (!uri.Host.Equals(host, StringComparison.OrdinalIgnoreCase))
             {
-                _ = Send("Fetch.continueRequest", id);
+                _ = Send("Fetch.continueRequest", response);
                 return;
             }
             // With Deny, only documents and requests from pages of the host itself get its files.
@@ -227,10 +227,10 @@ namespace Microsoft.Web.WebView2.Core
                 ((string)paused["request"]["headers"]["Referer"] ?? "").StartsWith(uri.GetLeftPart(UriPartial.Authority) + "/");
             int code = !allowed ? 403 : File.Exists(file) ? 200 : 404;
             status = page ? code : status;
-            id["responseCode"] = code;
-            id["responseHeaders"] = new JArray(new JObject { ["name"] = "Content-Type", ["value"] = System.Web.MimeMapping.GetMimeMapping(file) });
-            id["body"] = code == 200 ? Convert.ToBase64String(File.ReadAllBytes(file)) : "";
-            _ = Send("Fetch.fulfillRequest", id);
+            response["responseCode"] = code;
+            response["responseHeaders"] = new JArray(new JObject { ["name"] = "Content-Type", ["value"] = System.Web.MimeMapping.GetMimeMapping(file) });
+            response["body"] = code == 200 ? Convert.ToBase64String(File.ReadAllBytes(file)) : "";
+            _ = Send("Fetch.fulfillRequest", response);
         }
 
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) =>
